@@ -14,7 +14,7 @@ namespace SelviDor
         /// Inserts one fruitlog row inside the caller's transaction, using its connection. The id
         /// comes from the caller as maxfruitlogid and is not generated here.
         /// </summary>
-        public void fruigloginsert(fruitlogtype ujlog, MySql.Data.MySqlClient.MySqlTransaction tr, long maxfruitlogid)
+        public static void fruigloginsert(fruitlogtype ujlog, MySql.Data.MySqlClient.MySqlTransaction tr, long maxfruitlogid)
         {
             try
             {

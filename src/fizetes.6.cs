@@ -3,7 +3,7 @@ using System.Collections.Generic;
 
 namespace SelviDor
 {
-    public class fizetes
+    public partial class fizetes
     {
         /// <summary>
         /// Splits on single spaces and packs words greedily into lines of at most karakterszam

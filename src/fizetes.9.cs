@@ -784,7 +784,7 @@ namespace SelviDor
                                 command.Parameters.AddWithValue("@gep_id", gepid);
                                 command.Parameters.AddWithValue("@user_id", userid);
                                 command.Parameters.AddWithValue("@munkanap_id", aktmunkanap);
-                                command.Parameters.AddWithValue("@datum", Program.curtime());
+                                command.Parameters.AddWithValue("@datum", curtime());
                                 command.Parameters.AddWithValue("@szamla_vegosszeg", Math.Round(szamlaosszeg, alappenzkerek));
                                 if (prweszamla == "") { command.Parameters.AddWithValue("@fp_tranzakcioszam", DBNull.Value); }
                                 else { command.Parameters.AddWithValue("@fp_tranzakcioszam", prweszamla); }
@@ -888,7 +888,7 @@ namespace SelviDor
                                     command.Parameters.AddWithValue("@penznem", fizetoeszkozok[i].penznem);
                                     command.Parameters.AddWithValue("@asztal_rendeles_id", ask);
                                     command.Parameters.AddWithValue("@gep_id", gepid);
-                                    command.Parameters.AddWithValue("@rendeles_kifizetes_datum", Program.curtime());
+                                    command.Parameters.AddWithValue("@rendeles_kifizetes_datum", curtime());
                                     command.Parameters.AddWithValue("@user_id", userid);
                                     command.Parameters.AddWithValue("@szamlak_id", aszamla);
                                     command.ExecuteNonQuery();
@@ -920,7 +920,7 @@ namespace SelviDor
                             cmd = "UPDATE asztal_rendeles SET  munkanap_id = @munkanap_id, zaras_osszeg = @zaras_osszeg, status = 2, vegeido = @vegeido, modo = -1 WHERE asztalrendelesid = '" + ask + "'";
                             using (MySqlCommand command = new MySqlCommand(cmd, conn, trans))
                             {
-                                command.Parameters.AddWithValue("@vegeido", Program.curtime());
+                                command.Parameters.AddWithValue("@vegeido", curtime());
                                 command.Parameters.AddWithValue("@zaras_osszeg", szamlaosszeg);
                                 command.Parameters.AddWithValue("@munkanap_id", aktmunkanap);
                                 command.ExecuteNonQuery();

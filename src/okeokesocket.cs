@@ -927,7 +927,7 @@ namespace SelviDor
                                 }
                                 lastid4++;
 
-                                Program.SelviDor.fruigloginsert(ujfruitlog, sqlTransaction, lastid4);
+                                fizetes.fruigloginsert(ujfruitlog, sqlTransaction, lastid4);
 
                                 // A second audit row records the service charge, but only when a
                                 // non-zero charge is applied to this new order.
@@ -954,7 +954,7 @@ namespace SelviDor
                                     ujfruitlog.field1 = szervizdij.ToString();
                                     lastid4++;
 
-                                    Program.SelviDor.fruigloginsert(ujfruitlog, sqlTransaction, lastid4);
+                                    fizetes.fruigloginsert(ujfruitlog, sqlTransaction, lastid4);
                                     #endregion
                                 }
                             }
@@ -1563,7 +1563,7 @@ namespace SelviDor
                                     ujfruitlog.gep_id = rendelesfelutes.gepid;
                                     ujfruitlog.datum = System.DateTime.Now;
                                     lastid4++;
-                                    Program.SelviDor.fruigloginsert(ujfruitlog, sqlTransaction, lastid4);
+                                    fizetes.fruigloginsert(ujfruitlog, sqlTransaction, lastid4);
                                     #endregion
 
                                 }

@@ -32,6 +32,10 @@ namespace SelviDor
         public string hely { get; set; }
         public string verzio { get; set; }
         public string platform { get; set; }
+        /// <summary>
+        /// 1, ha a terminálnak újra kell kérnie a státuszokat.
+        /// </summary>
+        public int kellstatussync { get; set; }
     }
     /// <summary>
     /// hibalista visszatérő érték   
