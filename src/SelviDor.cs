@@ -3,8 +3,10 @@ using System.Collections.Generic;
 using System.IO;
 using System.Net;
 using System.ServiceProcess;
+using System.Text;
 using Microsoft.Win32;
 using MySql.Data.MySqlClient;
+using Newtonsoft.Json;
 
 namespace SelviDor
 {
@@ -57,7 +59,25 @@ namespace SelviDor
         /// </summary>
         private response valasz(HttpListenerRequest keres)
         {
+            string[] ut = keres.Url.AbsolutePath.Split('/');
+            if (ut[1] == "kioskorder" && keres.HttpMethod == "OPTIONS")
+            {
+                return new response { status = 200, body = "", contenttype = "" };
+            }
+            if (ut[1] == "kioskorder" && keres.HttpMethod == "POST")
+            {
+                termekfelutestypeokeoke rendeles = JsonConvert.DeserializeObject<termekfelutestypeokeoke>(torzs(keres));
+                return new response { status = 200, body = JsonConvert.SerializeObject(okeokesocket.kioskorder(rendeles)), contenttype = "" };
+            }
             return new response { status = 404, body = "", contenttype = "" };
+        }
+
+        private static string torzs(HttpListenerRequest keres)
+        {
+            using (StreamReader olvaso = new StreamReader(keres.InputStream, Encoding.UTF8))
+            {
+                return olvaso.ReadToEnd();
+            }
         }
 
         /// <summary>

@@ -295,7 +295,7 @@ namespace SelviDor
         /// flag and message or the print result and transaction number. It returns null only when
         /// an exception escapes before or outside the transaction block.
         /// </summary>
-        public kioskvisszatype kioskorder(termekfelutestypeokeoke rendelesfelutes)
+        public static kioskvisszatype kioskorder(termekfelutestypeokeoke rendelesfelutes)
         {
             try
             {
@@ -1109,6 +1109,7 @@ namespace SelviDor
                                 // product is not found still uses up an id and appears in
                                 // logfile1, the id list sent to the kitchen printer.
                                 rendelesekvissza++;
+                                long fotetelid = rendelesekvissza;
                                 if (logfile1 != "") { logfile1 = logfile1 + ","; }
                                 logfile1 = logfile1 + (rendelesekvissza.ToString());
                                 long termekid = -1;
@@ -1539,12 +1540,11 @@ namespace SelviDor
                                         }
                                     }
                                     #region FRUITLOG_6
-                                    // One audit row per main item. Its reference id is the last
-                                    // inserted item id, which is the linked item when one was
-                                    // added. Here a virtual table is logged with table id 0, not
-                                    // null.
+                                    // One audit row per main item. Its reference id is the main
+                                    // item's id, also when a linked item was added after it. Here
+                                    // a virtual table is logged with table id 0, not null.
                                     fruitlogtype ujfruitlog = new fruitlogtype();
-                                    ujfruitlog.hivatkozas_id = rendelesekvissza;
+                                    ujfruitlog.hivatkozas_id = fotetelid;
                                     if (rendelesfelutes.asztalid == -1)
                                     {
                                         ujfruitlog.asztal_id = 0;

@@ -20,6 +20,8 @@ namespace SelviDor.Tests
                 byte[] kep = jo.Content.ReadAsByteArrayAsync().Result;
                 Assert.StartsWith("image/jpeg", jo.Content.Headers.ContentType.ToString());
                 Assert.Equal(new byte[] { 0xFF, 0xD8 }, new[] { kep[0], kep[1] });
+                // the code's hash is stored after the picture is sent
+                Szerviz.Varakozik(() => Szerviz.Ertek("SELECT emai FROM gep WHERE gepid = 2") is string, 10, "gep 2");
                 Assert.Matches("^[0-9a-f]{32}$", (string)Szerviz.Ertek("SELECT emai FROM gep WHERE gepid = 2"));
             }
         }

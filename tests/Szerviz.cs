@@ -20,7 +20,7 @@ namespace SelviDor.Tests
         public const string DB = "selvidor_teszt";
         public const string Kapcsolat = "Server=127.0.0.1;Port=3306;uid=etterem;pwd=DB_PASSWORD;database=" + DB + ";Allow User Variables=True;convert zero datetime=True";
         public static readonly string Gyoker = Gyokerkeres();
-        public static readonly HttpClient Http = new HttpClient { BaseAddress = new Uri("http://127.0.0.1:4546/"), Timeout = TimeSpan.FromSeconds(60) };
+        public static readonly HttpClient Http = new HttpClient { BaseAddress = new Uri("http://127.0.0.1:4546/"), Timeout = TimeSpan.FromSeconds(60), DefaultRequestHeaders = { ConnectionClose = true } };
         public readonly string Mappa = Path.Combine(Path.GetTempPath(), "selvidor-" + Guid.NewGuid().ToString("N"));
         private readonly Process folyamat;
 
@@ -35,7 +35,7 @@ namespace SelviDor.Tests
         public Szerviz(Dictionary<string, string> beallitasok = null, Dictionary<string, string> fruitsync = null, bool ujadatbazis = true)
         {
             string reg = Path.Combine(Mappa, "registry");
-            if (ujadatbazis) Futtat("bash", Path.Combine(Gyoker, "sql", "setup.sh") + " " + DB, reg);
+            if (ujadatbazis) UjAdatbazis();
             Directory.CreateDirectory(Mappa);
             foreach (string f in Directory.GetFiles(AppDomain.CurrentDomain.BaseDirectory))
                 File.Copy(f, Path.Combine(Mappa, Path.GetFileName(f)));
@@ -69,6 +69,44 @@ namespace SelviDor.Tests
                 p.WaitForExit();
                 if (p.ExitCode != 0) throw new Exception(program + " " + argumentumok + ": " + hiba);
             }
+        }
+
+        public static void UjAdatbazis()
+        {
+            Futtat("bash", Path.Combine(Gyoker, "sql", "setup.sh") + " " + DB, Path.Combine(Path.GetTempPath(), "selvidor-registry"));
+        }
+
+        /// <summary>
+        /// An open workday, a menu (pizza with a linked box, cola) priced at location 16, table 5.
+        /// </summary>
+        public static void Torzsadatok()
+        {
+            Sql(@"INSERT INTO munkanap VALUES (1, 1, 0, NOW());
+                INSERT INTO afa VALUES (1, '27%', 27, 5), (2, '5%', 5, 5);
+                INSERT INTO kategoria VALUES (10, 0), (11, 10);
+                INSERT INTO kiszereles VALUES (1, 'db'), (2, 'adag');
+                INSERT INTO termek (termekid, nev, afa_id, szulo, termekszerviz, repohar, drs) VALUES
+                  (100, 'Margherita pizza', 1, 11, 0, 0, 0), (200, 'Kóla', 1, 10, 0, 0, 0), (300, 'Pizzadoboz', 2, 10, 0, 0, 0);
+                INSERT INTO termek_kiszereles (termekkiszerelesid, termek_id, kiszereles_id, termekkiszkapcs, pult_ar_16) VALUES
+                  (101, 100, 2, 301, 2490), (202, 200, 1, -1, 990), (301, 300, 1, -1, 100);
+                INSERT INTO asztal (asztalid, nev, szek) VALUES (5, 'Terasz 5', 4);
+                INSERT INTO user VALUES (1, 'Pincér Péter');
+                INSERT INTO helyszin (helyszinid, helyszinnev, fejlec, szamlarendez) VALUES (16, 'Étterem', '', '0000\n\n0,0');
+                INSERT INTO fizetoeszkoz VALUES (0, 'Készpénz', 'Ft', 1, ''), (1, 'Bankkártya', 'Ft', 0, '');");
+        }
+
+        /// <summary>A kiosk order for table 5: a pizza with a modifier and two colas.</summary>
+        public static string Rendeles(int asztalid = 5, string extra = "")
+        {
+            return "{\"asztalid\": " + asztalid + ", \"helyszinid\": 16, \"userid\": 1, \"kioszk\": 1, \"fizetve\": 2, \"uuid\": \"u-1\", " + extra +
+                "\"rendelesek\": [{\"termekkiszerelesid\": 101, \"darab\": 1, \"vendeg\": 1, \"kor\": 0, \"extra_modos\": \"\", " +
+                "\"modositok\": [{\"modositoid\": 7, \"modcsoportid\": 3, \"darab\": 1, \"felar\": 200}]}, " +
+                "{\"termekkiszerelesid\": 202, \"darab\": 2, \"vendeg\": 1, \"kor\": 0, \"extra_modos\": \"\", \"modositok\": []}]}";
+        }
+
+        public static string Post(string ut, string torzs)
+        {
+            return Http.PostAsync(ut, new StringContent(torzs)).Result.Content.ReadAsStringAsync().Result;
         }
 
         public static bool Nyitott(int port)
