@@ -109,6 +109,16 @@ namespace SelviDor.Tests
             return Http.PostAsync(ut, new StringContent(torzs)).Result.Content.ReadAsStringAsync().Result;
         }
 
+        /// <summary>Starts a stand-in from stubs/ with node and waits for its port.</summary>
+        public static Process Csonk(string script, int port, string argumentumok)
+        {
+            var psi = new ProcessStartInfo("node", Path.Combine(Gyoker, "stubs", script) + " " + port + " " + argumentumok)
+            { UseShellExecute = false, RedirectStandardOutput = true, WorkingDirectory = Path.Combine(Gyoker, "stubs") };
+            Process p = Process.Start(psi);
+            Varakozik(() => Nyitott(port), 30, script);
+            return p;
+        }
+
         public static bool Nyitott(int port)
         {
             try { using (var c = new TcpClient("127.0.0.1", port)) return true; }
