@@ -23,6 +23,7 @@ namespace SelviDor
         public List<geplist> gepek = new List<geplist>();
         public List<azonnalisocket> azonnalisocketek = new List<azonnalisocket>();
         private WebServer webserver;
+        private okeokesocket okeoke;
         private static readonly object naplozar = new object();
         private List<idoszakostype> idoszakosok = new List<idoszakostype>();
 
@@ -47,6 +48,11 @@ namespace SelviDor
             myConnectionString = "Server=127.0.0.1;Port=3306;" + "uid=etterem;pwd=DB_PASSWORD;" + "database=" + beallitas("DBname", "") + ";Allow User Variables=True;Connection Timeout=4;default command timeout=30;convert zero datetime=True";
             webserver = new WebServer(valasz, "http://*:4546/");
             webserver.Run();
+            brandappapi = beallitas("brandappapi", "");
+            if (brandappapi != "")
+            {
+                okeoke = new okeokesocket();
+            }
         }
 
         protected override void OnStop()

@@ -74,11 +74,11 @@ namespace SelviDor
                 {
                     Directory.CreateDirectory(FolderPath);
                 }
-                // The file name is today's date with ':', ' ', '.' and '-' stripped from its
+                // The file name is today's date with ':', ' ', '.', '-' and '/' stripped from its
                 // culture-dependent ToString form, so all messages of one day go to the same file.
                 // For example, "2024. 03. 05. 0:00:00" becomes "20240305000000.txt". The exact
                 // digits follow the machine's regional settings.
-                string logfile = FolderPath + "\\" + System.DateTime.Today.Date.ToString().Replace(":", "").Replace(" ", "").Replace(".", "").Replace("-", "") + ".txt";
+                string logfile = FolderPath + "\\" + System.DateTime.Today.Date.ToString().Replace(":", "").Replace(" ", "").Replace(".", "").Replace("-", "").Replace("/", "") + ".txt";
                 File.AppendAllText(logfile, DateTime.Now.ToString() + " " + uzenet + "\r\n");
 
             }
@@ -106,7 +106,7 @@ namespace SelviDor
                 DoClientWebSocketrunning = 1;
                 Program.SelviDor.hiba("OKEOKE start", 1);
 
-                Uri uri = new Uri("https://integrations.okeoke.io");
+                Uri uri = new Uri(SelviDor.beallitas("brandappurl", "https://integrations.okeoke.io"));
                 // The old client is disconnected and disposed before a new one is made. Each step
                 // is wrapped on its own so a failure in one does not stop the other or the
                 // reconnect. Setting the field to null stops the timer and PING from using a
