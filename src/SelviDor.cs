@@ -2,8 +2,10 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Net;
+using System.Net.Sockets;
 using System.ServiceProcess;
 using System.Text;
+using System.Threading;
 using Microsoft.Win32;
 using MySql.Data.MySqlClient;
 using Newtonsoft.Json;
@@ -24,6 +26,7 @@ namespace SelviDor
         public List<azonnalisocket> azonnalisocketek = new List<azonnalisocket>();
         private WebServer webserver;
         private okeokesocket okeoke;
+        private TcpListener azonnali;
         private static readonly object naplozar = new object();
         private List<idoszakostype> idoszakosok = new List<idoszakostype>();
 
@@ -48,6 +51,9 @@ namespace SelviDor
             myConnectionString = "Server=127.0.0.1;Port=3306;" + "uid=etterem;pwd=DB_PASSWORD;" + "database=" + beallitas("DBname", "") + ";Allow User Variables=True;Connection Timeout=4;default command timeout=30;convert zero datetime=True";
             webserver = new WebServer(valasz, "http://*:4546/");
             webserver.Run();
+            azonnali = new TcpListener(IPAddress.Any, int.Parse(beallitas("azonnaliport", "4547")));
+            azonnali.Start();
+            new Thread(azonnalifogadas) { IsBackground = true }.Start();
             brandappapi = beallitas("brandappapi", "");
             if (brandappapi != "")
             {
@@ -58,6 +64,29 @@ namespace SelviDor
         protected override void OnStop()
         {
             webserver.Stop();
+            azonnali.Stop();
+        }
+
+        /// <summary>
+        /// A terminálok azonnali csatornái: minden elfogadott kapcsolat saját szálon egy
+        /// azonnalisocket lesz, amely a kézfogás után az azonnalisocketek listába kerül.
+        /// </summary>
+        private void azonnalifogadas()
+        {
+            try
+            {
+                while (true)
+                {
+                    Socket socket = azonnali.AcceptSocket();
+                    Thread szal = null;
+                    szal = new Thread(() => new azonnalisocket(socket, this, szal)) { IsBackground = true };
+                    szal.Start();
+                }
+            }
+            catch (Exception)
+            {
+                // a leállításkor bezárt figyelő itt áll meg
+            }
         }
 
         /// <summary>
