@@ -21,11 +21,13 @@ namespace SelviDor
         }
 
         /// <summary>
-        /// Leállítja a szolgáltatást, hogy a frissítő kicserélhesse a fájlokat.
+        /// Leállítja a szolgáltatást és kilép, hogy a frissítő kicserélhesse a fájlokat
+        /// (a mono-service a Stop után nem lép ki magától).
         /// </summary>
         public static void STOPP()
         {
             SelviDor.Stop();
+            Environment.Exit(0);
         }
 
         /// <summary>

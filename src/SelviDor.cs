@@ -22,6 +22,7 @@ namespace SelviDor
         public string brandappapi;
         public int vanupdate;
         public update update;
+        internal mohu mohu;
         public List<geplist> gepek = new List<geplist>();
         public List<azonnalisocket> azonnalisocketek = new List<azonnalisocket>();
         private WebServer webserver;
@@ -54,6 +55,8 @@ namespace SelviDor
             azonnali = new TcpListener(IPAddress.Any, int.Parse(beallitas("azonnaliport", "4547")));
             azonnali.Start();
             new Thread(azonnalifogadas) { IsBackground = true }.Start();
+            vanupdate = int.Parse(beallitas("vanupdate", "0"));
+            new Thread(() => { update = new update(); mohu = new mohu(); }) { IsBackground = true }.Start();
             brandappapi = beallitas("brandappapi", "");
             if (brandappapi != "")
             {

@@ -62,7 +62,7 @@ namespace SelviDor
                 // next tick. With three 15 s timeouts, a round can take about 45 s before the 180
                 // s interval restarts.
                 timer1.Stop();
-                url = "https://mohu-b2b-login-uat.de-c1.eu1.cloudhub.io/oauth/access-token";
+                url = SelviDor.beallitas("mohutokenurl", "https://mohu-b2b-login-uat.de-c1.eu1.cloudhub.io/oauth/access-token");
                 var request = WebRequest.Create(url) as HttpWebRequest;
                 request.Method = "POST";
                 request.KeepAlive = true;
@@ -93,7 +93,7 @@ namespace SelviDor
 
                 Program.SelviDor.hiba("Access token received", 1);
 
-                url = "https://eu1.anypoint.mulesoft.com/mocking/api/v1/sources/exchange/assets/9fbfb18e-aa93-44e7-ab06-1ae42ec6afd8/rvms-to-drs/1.0.55/m/rpo/refillables/new";
+                url = SelviDor.beallitas("mohubarcodeurl", "https://eu1.anypoint.mulesoft.com/mocking/api/v1/sources/exchange/assets/9fbfb18e-aa93-44e7-ab06-1ae42ec6afd8/rvms-to-drs/1.0.55/m/rpo/refillables/new");
                 httpWebRequest = WebRequest.Create(url) as HttpWebRequest;
                 httpWebRequest.Method = "GET";
                 httpWebRequest.KeepAlive = true;
@@ -124,7 +124,7 @@ namespace SelviDor
                         // fails, the same single code is not resent on later polls.
                         utolsovonalkod = barcodes[0].pocId;
 
-                        url = "https://api.vendor.example/mohu/newbarcodes.php";
+                        url = SelviDor.beallitas("mohuforwardurl", "https://api.vendor.example/mohu/newbarcodes.php");
                         request = WebRequest.Create(url) as HttpWebRequest;
                         request.Method = "POST";
                         request.KeepAlive = true;

@@ -78,9 +78,9 @@ namespace SelviDor
         private static bool IsInsideFolder(string baseDir, string candidate)
         {
             string root = Path.GetFullPath(baseDir);
-            if (!root.EndsWith("\\"))
+            if (!root.EndsWith(Path.DirectorySeparatorChar.ToString()))
             {
-                root += "\\";
+                root += Path.DirectorySeparatorChar;
             }
             string full = Path.GetFullPath(candidate);
             return full.StartsWith(root, StringComparison.OrdinalIgnoreCase);
@@ -122,7 +122,7 @@ namespace SelviDor
                     {
                         x = new checksumtype();
                         x.directory = "";
-                        x.filename = files[i].Replace(thisExePath, "").Replace("\\", "");
+                        x.filename = Path.GetFileName(files[i]);
                         x.checksum = CalculateChecksum(files[i]);
                         checksum.Add(x);
                     }
@@ -173,7 +173,7 @@ namespace SelviDor
                 ServicePointManager.SecurityProtocol = System.Net.SecurityProtocolType.Ssl3 | System.Net.SecurityProtocolType.Tls11 | System.Net.SecurityProtocolType.Tls12;
                 ServicePointManager.Expect100Continue = true;
 
-                HttpWebRequest httpWebRequest = WebRequest.Create("https://api.vendor-service.example/sys20/get_status.php") as HttpWebRequest;
+                HttpWebRequest httpWebRequest = WebRequest.Create(SelviDor.beallitas("statusurl", "https://api.vendor-service.example/sys20/get_status.php")) as HttpWebRequest;
                 httpWebRequest.Accept = "application/json";
                 httpWebRequest.Method = "POST";
                 httpWebRequest.KeepAlive = true;
@@ -369,7 +369,7 @@ namespace SelviDor
                     return;
                 }
                 timer1.Stop();
-                string updateservertarget = @"https://download.vendor-service.example/selvidor/";
+                string updateservertarget = SelviDor.beallitas("updateurl", @"https://download.vendor-service.example/selvidor/");
 
 
 

@@ -8,16 +8,6 @@ namespace SelviDor.Tests
 {
     public class PlatformTest
     {
-        static Process Platform(string jobs, List<string> sorok)
-        {
-            Process p = Szerviz.Csonk("platform.js", 9292, jobs);
-            p.OutputDataReceived += (o, e) => { if (e.Data != null) lock (sorok) sorok.Add(e.Data); };
-            p.BeginOutputReadLine();
-            return p;
-        }
-
-        static int Hany(List<string> sorok, string mi) { lock (sorok) return sorok.Count(s => s.Contains(mi)); }
-
         [Fact]
         public void PlatformJobsBecomeOrdersAndTheServiceReconnects()
         {
@@ -26,13 +16,13 @@ namespace SelviDor.Tests
             File.WriteAllText(jobs, "[" + string.Join(",", new[] { 9001, 9002 }.Select(id =>
                 "{\"jobType\": \"fruitOrder\", \"jobID\": " + id + ", \"validUntil\": \"2030-01-31T12:00:00Z\", \"data\": {\"orderUUID\": \"" + id + "\", \"fruitOrder\": " + rendeles + "}}")) + "]");
             var sorok = new List<string>();
-            Process platform = Platform(jobs, sorok);
+            Process platform = Szerviz.Csonk("platform.js", 9292, jobs, sorok);
             try
             {
                 using (var szerviz = new Szerviz(new Dictionary<string, string> { { "brandappapi", "uuid-1" }, { "brandappurl", "http://127.0.0.1:9292" } }))
                 {
                     Szerviz.Torzsadatok();
-                    Szerviz.Varakozik(() => Hany(sorok, "confirmJobs") > 0, 30, "confirmJobs");
+                    Szerviz.Varakozik(() => Szerviz.Hany(sorok, "confirmJobs") > 0, 30, "confirmJobs");
                     Assert.Contains("{\"login\":{\"uuid\":\"uuid-1\"}}", sorok);
                     string confirm = sorok.Single(s => s.Contains("confirmJobs"));
                     Assert.Contains("\"jobID\":9001", confirm);
@@ -42,8 +32,8 @@ namespace SelviDor.Tests
                     platform.Kill();
                     platform.WaitForExit();
                     File.WriteAllText(jobs, "[]");
-                    platform = Platform(jobs, sorok);
-                    Szerviz.Varakozik(() => Hany(sorok, "login") == 2, 45, "a second login");
+                    platform = Szerviz.Csonk("platform.js", 9292, jobs, sorok);
+                    Szerviz.Varakozik(() => Szerviz.Hany(sorok, "login") == 2, 45, "a second login");
                     Assert.True(szerviz.Fut);
                 }
             }

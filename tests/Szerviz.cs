@@ -109,15 +109,19 @@ namespace SelviDor.Tests
             return Http.PostAsync(ut, new StringContent(torzs)).Result.Content.ReadAsStringAsync().Result;
         }
 
-        /// <summary>Starts a stand-in from stubs/ with node and waits for its port.</summary>
-        public static Process Csonk(string script, int port, string argumentumok)
+        /// <summary>Starts a stand-in from stubs/ with node, collects what it prints and waits for its port.</summary>
+        public static Process Csonk(string script, int port, string argumentumok, List<string> kimenet = null)
         {
             var psi = new ProcessStartInfo("node", Path.Combine(Gyoker, "stubs", script) + " " + port + " " + argumentumok)
             { UseShellExecute = false, RedirectStandardOutput = true, WorkingDirectory = Path.Combine(Gyoker, "stubs") };
             Process p = Process.Start(psi);
+            p.OutputDataReceived += (o, e) => { if (e.Data != null && kimenet != null) lock (kimenet) kimenet.Add(e.Data); };
+            p.BeginOutputReadLine();
             Varakozik(() => Nyitott(port), 30, script);
             return p;
         }
+
+        public static int Hany(List<string> sorok, string mi) { lock (sorok) return sorok.Count(s => s.Contains(mi)); }
 
         public static bool Nyitott(int port)
         {
