@@ -29,6 +29,7 @@ namespace SelviDor.Tests
             kulcs.SetValue("mohuforwardurl", "http://127.0.0.1:9494/mohu/newbarcodes.php");
             Registry.LocalMachine.CreateSubKey(@"Software\FruitSync").SetValue("Apikey", "KEY1");
             Directory.CreateDirectory(Vendor);
+            File.Delete(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "hiba.log"));
             File.WriteAllText(Path.Combine(Vendor, "status.json"), "{\"siker\": 0}");
             File.WriteAllText(Path.Combine(Vendor, "barcodes.json"), "[{\"pocId\": \"P1\", \"value\": 1.5}, {\"pocId\": \"P2\", \"value\": 2}]");
             vendor = Szerviz.Csonk("vendor.js", 9494, Vendor);

@@ -33,7 +33,8 @@ namespace SelviDor.Tests
                     platform.WaitForExit();
                     File.WriteAllText(jobs, "[]");
                     platform = Szerviz.Csonk("platform.js", 9292, jobs, sorok);
-                    Szerviz.Varakozik(() => Szerviz.Hany(sorok, "login") == 2, 45, "a second login");
+                    // the watchdog reconnects at the latest when 70 s of silence meet its 30 s tick
+                    Szerviz.Varakozik(() => Szerviz.Hany(sorok, "login") == 2, 130, "a second login");
                     Assert.True(szerviz.Fut);
                 }
             }

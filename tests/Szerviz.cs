@@ -37,7 +37,7 @@ namespace SelviDor.Tests
             string reg = Path.Combine(Mappa, "registry");
             if (ujadatbazis) UjAdatbazis();
             Directory.CreateDirectory(Mappa);
-            foreach (string f in Directory.GetFiles(AppDomain.CurrentDomain.BaseDirectory))
+            foreach (string f in Directory.GetFiles(AppDomain.CurrentDomain.BaseDirectory).Where(f => !f.EndsWith(".log")))
                 File.Copy(f, Path.Combine(Mappa, Path.GetFileName(f)));
             var sd = new Dictionary<string, string> { { "DBname", DB } };
             foreach (var b in beallitasok ?? new Dictionary<string, string>()) sd[b.Key] = b.Value;
