@@ -107,6 +107,10 @@ namespace SelviDor
                 termekfelutestypeokeoke rendeles = JsonConvert.DeserializeObject<termekfelutestypeokeoke>(torzs(keres));
                 return new response { status = 200, body = JsonConvert.SerializeObject(okeokesocket.kioskorder(rendeles)), contenttype = "" };
             }
+            if (ut[1] == "fizettetes" && keres.HttpMethod == "POST")
+            {
+                return fizettetes(JsonConvert.DeserializeObject<fruitorderfizettetes>(torzs(keres)));
+            }
             return new response { status = 404, body = "", contenttype = "" };
         }
 

@@ -39,10 +39,10 @@ namespace SelviDor
                     var withBlock = System.IO.Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location) + @"\prlogs";
                     if (!System.IO.Directory.Exists(withBlock))
                         System.IO.Directory.CreateDirectory(withBlock);
-                    // The file name is today's date with colons, spaces, dots and dashes stripped,
-                    // so one file per day; the exact text follows the machine's culture and
-                    // includes the midnight time part.
-                    string filename =withBlock + @"\"+ DateTime.Today.Date.ToString().Replace(":", "").Replace(" ", "").Replace(".", "").Replace("-", "") + ".txt";
+                    // The file name is today's date with colons, spaces, dots, dashes and slashes
+                    // stripped, so one file per day; the exact text follows the machine's culture
+                    // and includes the midnight time part.
+                    string filename =withBlock + @"\"+ DateTime.Today.Date.ToString().Replace(":", "").Replace(" ", "").Replace(".", "").Replace("-", "").Replace("/", "") + ".txt";
                     System.IO.File.AppendAllText(filename, uzenet + "\r\n");
                 }
             }

@@ -592,7 +592,7 @@ namespace SelviDor
                         string koztes1 = "";
                         // Alignment digit: 2 uses the "a",1 sequence and 3 uses "a",2. Any other
                         // digit, or an empty layout, gives "a",0.
-                        if (szamlarendez.Length == 0)
+                        if (szamlarendez[0].Length == 0)
                             koztes1 = koztes1 + mozgatasbalra;
                         else if (szamlarendez[0][0] == '2')
                             koztes1 = koztes1 + mozgatasjobbra;
@@ -613,7 +613,7 @@ namespace SelviDor
                     if (fejlec2 != "")
                     {
                         string koztes2 = "";
-                        if (szamlarendez.Length == 0)
+                        if (szamlarendez[0].Length == 0)
                             koztes2 = koztes2 + mozgatasbalra;
                         else if (szamlarendez[0][1] == '2')
                             koztes2 = koztes2 + mozgatasjobbra;
@@ -1101,7 +1101,7 @@ namespace SelviDor
                     if (szamlainfo != "")
                     {
                         string koztes = "";
-                        if (szamlarendez.Length == 0)
+                        if (szamlarendez[0].Length == 0)
                             koztes = koztes + mozgatasbalra;
                         else if (szamlarendez[0][2] == '2')
                             koztes = koztes + mozgatasjobbra;
@@ -1119,7 +1119,7 @@ namespace SelviDor
                     if (lablec != "")
                     {
                         string koztes = "";
-                        if (szamlarendez.Length == 0)
+                        if (szamlarendez[0].Length == 0)
                             koztes = koztes + mozgatasbalra;
                         else if (szamlarendez[0][3] == '2')
                             koztes = koztes + mozgatasjobbra;

@@ -910,7 +910,7 @@ namespace SelviDor
                                             QRCoder.QRCodeData qrCodeData = qrGenerator.CreateQrCode(adatok.fiscat, QRCoder.QRCodeGenerator.ECCLevel.Q);
                                             QRCoder.QRCode qrCode = new QRCoder.QRCode(qrCodeData);
                                             System.Drawing.Bitmap qrCodeImage = qrCode.GetGraphic(20);
-                                            RectangleF elmeret = new RectangleF((szelesseg - 150) / 2, winnyomoffset, 150, 150);
+                                            RectangleF elmeret = new RectangleF((szelesseg - 150) / 2 + xoffset, winnyomoffset, 150, 150);
                                             formGraphics.DrawImage(qrCodeImage, elmeret);
                                             winnyomoffset += 150;
                                         }

@@ -27,10 +27,9 @@ namespace SelviDor
                     return 0;
                 }
 
-                // Log row ids come from this in-memory counter and are incremented locally before
-                // each fruitlog insert. Every insert path below must bump maxfruitlogid first, or
+                // Log row ids come from the instance's counter, seeded from the terminal's id block
+                // in the constructor. Every insert path below must bump maxfruitlogid first, or
                 // two rows would get the same id.
-                long maxfruitlogid = forgalommezok.fruitlog;
                 String cmd = "";
                 String broomguest = "";
                 String broomnumber = "";
@@ -193,7 +192,7 @@ namespace SelviDor
                                     // asztal_rendeles. Each copied row takes the next value, and
                                     // the last value used is stored back after the copy.
                                     ask = forgalommezok.asztal_rendeles;
-                                    using (MySqlCommand command = new MySqlCommand(cmd, conn))
+                                    using (MySqlCommand command = new MySqlCommand(cmd, conn2))
                                     {
                                         cmd = "INSERT INTO asztal_rendeles ( " + mezoklist + ") VALUES (";
                                         for (int i = 0; i < mezokarray.Length; i++)
@@ -208,7 +207,7 @@ namespace SelviDor
                                             while (reader.Read() == true)
                                             {
                                                 ask++;
-                                                using (MySqlCommand command2 = new MySqlCommand(cmd, conn2, trans))
+                                                using (MySqlCommand command2 = new MySqlCommand(cmd, conn, trans))
                                                 {
                                                     for (int i = 0; i < mezokarray.Length; i++)
                                                     {
@@ -588,9 +587,6 @@ namespace SelviDor
                                                     afabontastxt = afabontastxt + printing.ekezetconvert_vissza(szerviznev) + "~" + szerv.afa_ertek + "~" + szerv.netto + "~" + szerv.afa + "~" + szerv.brutto;
                                                 }
                                             }
-                                            // After the split, the service share is added so
-                                            // osszesbrutto is the whole bill's gross.
-                                            osszesbrutto += szervizmegosztott;
                                         }
                                         else
                                         {
@@ -610,7 +606,6 @@ namespace SelviDor
                                             szerv.netto = Math.Round(szervizosszeg / (1.0 + szerv.afa_ertek / 100.0), alappenzkerek, MidpointRounding.AwayFromZero);
                                             szerv.afa = szerv.brutto - szerv.netto;
                                             afalist.Add(szerv);
-                                            osszesbrutto += szerv.brutto;
 
                                             if (afabontastxt != "") { afabontastxt += "\r\n"; }
                                             afabontastxt = afabontastxt + printing.ekezetconvert_vissza(szerviznev) + "~~" + szerv.netto + "~" + szerv.afa + "~" + szerv.brutto;
@@ -656,8 +651,7 @@ namespace SelviDor
                                     for (int i = 0; i < afalistdb.Count; i++)
                                     {
                                         // The same proportional split as above, applied to the
-                                        // stored list. It divides by osszesbrutto as it stands
-                                        // after the printed pass.
+                                        // stored list, over the same goods gross.
                                         if ((voltafa.ContainsKey(afalistdb[i].afa_ertek) == false) && (afalistdb[i].szervizdije == 0))
                                         {
                                             double afacsoport = 0.0;
@@ -969,10 +963,9 @@ namespace SelviDor
 
                             try
                             {
-                                // Type 3 was already sent to the register before the transaction.
-                                // Type 6 is not excluded here and goes through the barcode branch
-                                // as well.
-                                if ((vonalkodpenztarport != "") && (viptipus != 1) && (penztartipus != 3) && (elkerfiz == 0))
+                                // Types 3 and 6 were already sent to the register before the
+                                // transaction.
+                                if ((vonalkodpenztarport != "") && (viptipus != 1) && (penztartipus != 3) && (penztartipus != 6) && (elkerfiz == 0))
                                 {
                                     // These register types receive the full fiscal text in one
                                     // write. All others receive one barcode per VAT rate.

@@ -626,6 +626,7 @@ namespace SelviDor
 
                     // Runs last, after all settings above are loaded, on the same open connection.
                     forgalommezofeltolt(mcon1);
+                    maxfruitlogid = forgalommezok.fruitlog;
                     munkanapfeltolt(mcon1);
                 }
             }

@@ -397,12 +397,12 @@ namespace SelviDor
 
                             }
                         }
-                        if (tempstring.Length > 0)
                         {
                             htmlszavak sz = new htmlszavak();
                             sz.szo = htmlsor[q].szo;
                             sz.param = htmlsor[q].param;
-                            // kezd and hossz are the run's start and length in the unwrapped text.
+                            // kezd and hossz are the run's start and length in the unwrapped text,
+                            // also for an empty run, so that one never repeats the paragraph.
                             // The newlines added by wrapping are not counted, so the last run
                             // takes the rest of the string, which keeps any wrapped lines at the
                             // end.

@@ -39,7 +39,7 @@ namespace SelviDor.Tests
         public void Dispose()
         {
             OnStop();
-            vendor.Kill();
+            Szerviz.Leallit(vendor);
         }
     }
 

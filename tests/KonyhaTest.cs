@@ -39,7 +39,7 @@ namespace SelviDor.Tests
                     Assert.Contains("2. k", blokkok[1]);
                     Assert.Contains("3 x K", blokkok[1]);
                 }
-                finally { if (!nyomtato.HasExited) nyomtato.Kill(); }
+                finally { Szerviz.Leallit(nyomtato); }
             }
         }
     }

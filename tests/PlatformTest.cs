@@ -38,7 +38,7 @@ namespace SelviDor.Tests
                     Assert.True(szerviz.Fut);
                 }
             }
-            finally { if (!platform.HasExited) platform.Kill(); }
+            finally { Szerviz.Leallit(platform); }
         }
     }
 }

@@ -121,6 +121,11 @@ namespace SelviDor.Tests
             return p;
         }
 
+        public static void Leallit(params Process[] folyamatok)
+        {
+            foreach (Process p in folyamatok) if (!p.HasExited) p.Kill();
+        }
+
         public static int Hany(List<string> sorok, string mi) { lock (sorok) return sorok.Count(s => s.Contains(mi)); }
 
         public static bool Nyitott(int port)

@@ -49,7 +49,7 @@ namespace SelviDor.Tests
                     Assert.Equal("C", Szerviz.Ertek("SELECT value FROM settings WHERE var = 'statust' AND gep_id = 2"));
                 }
             }
-            finally { vendor.Kill(); }
+            finally { Szerviz.Leallit(vendor); }
         }
     }
 }
