@@ -39,10 +39,11 @@ namespace SelviDor.Tests
             Directory.CreateDirectory(Mappa);
             foreach (string f in Directory.GetFiles(AppDomain.CurrentDomain.BaseDirectory).Where(f => !f.EndsWith(".log")))
                 File.Copy(f, Path.Combine(Mappa, Path.GetFileName(f)));
-            var sd = new Dictionary<string, string> { { "DBname", DB } };
+            // the vendor's status address points at a closed local port unless a test sets it
+            var sd = new Dictionary<string, string> { { "DBname", DB }, { "statusurl", "http://127.0.0.1:9/" } };
             foreach (var b in beallitasok ?? new Dictionary<string, string>()) sd[b.Key] = b.Value;
             Registry(reg, "software/cydarel/selvidor", sd);
-            if (fruitsync != null) Registry(reg, "software/fruitsync", fruitsync);
+            Registry(reg, "software/fruitsync", fruitsync ?? new Dictionary<string, string> { { "Apikey", "" } });
             var psi = new ProcessStartInfo("mono-service", "--no-daemon -l:" + Path.Combine(Mappa, "lock") + " -d:" + Mappa + " SelviDor.exe")
             { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true, WorkingDirectory = Mappa };
             psi.EnvironmentVariables["MONO_IOMAP"] = "all";
