@@ -34,6 +34,7 @@ namespace SelviDor.Tests
         /// <summary>Starts the service with these values in HKLM\Software\CydaRel\SelviDor (and FruitSync).</summary>
         public Szerviz(Dictionary<string, string> beallitasok = null, Dictionary<string, string> fruitsync = null, bool ujadatbazis = true)
         {
+            Varakozik(() => !Nyitott(4546), 30, "port 4546 to be free");
             string reg = Path.Combine(Mappa, "registry");
             if (ujadatbazis) UjAdatbazis();
             Directory.CreateDirectory(Mappa);
