@@ -96,6 +96,7 @@ namespace SelviDor
                     }
                 }
                 List<string> nyomtatott = new List<string>();
+                fizetes f = null;
                 using (MySqlCommand cmd = new MySqlCommand("SELECT printer_sablon.termek_id AS termekek, printer.* FROM printer_sablon JOIN printer ON printer_id = printerid", conn))
                 using (MySqlDataReader rdr = cmd.ExecuteReader())
                 {
@@ -112,7 +113,8 @@ namespace SelviDor
                         }
                         string[] ipport = rdr["ip"].ToString().Split(':');
                         printertype printer = new printertype { tipus = Convert.ToInt32(rdr["tipus"]), karakterszam = Convert.ToInt32(rdr["karakterszam"]), ip = ipport[0], port = ipport.Length > 1 ? int.Parse(ipport[1]) : 9100 };
-                        fizetes f = new fizetes(gepid, userid, 0, asztalid, asztalnev, -1, helyszinid, asztalrendelesid, new fizetesvalasztypefull());
+                        // the printer settings are loaded once, and only when a ticket is printed
+                        f = f ?? new fizetes(gepid, userid, 0, asztalid, asztalnev, -1, helyszinid, asztalrendelesid, new fizetesvalasztypefull());
                         eredmeny += f.nyomtatas(f.stringtoprinterformat(szoveg + "\n\n\n\x1DV\x01"), printer, 1);
                     }
                 }
