@@ -41,8 +41,9 @@ namespace SelviDor
         /// </summary>
         public static string beallitas(string nev, string alap)
         {
-            RegistryKey kulcs = Registry.LocalMachine.OpenSubKey(@"Software\CydaRel\SelviDor");
-            object ertek = kulcs == null ? null : kulcs.GetValue(nev);
+            object ertek;
+            using (RegistryKey kulcs = Registry.LocalMachine.OpenSubKey(@"Software\CydaRel\SelviDor"))
+                ertek = kulcs == null ? null : kulcs.GetValue(nev);
             return ertek == null || ertek.ToString() == "" ? alap : ertek.ToString();
         }
 

@@ -37,6 +37,8 @@ namespace SelviDor
     class WebServer
     {
         private static readonly RNGCryptoServiceProvider random = new RNGCryptoServiceProvider();
+        // Register requests take a device number one at a time, so two never get the same one.
+        private static readonly object registerzar = new object();
         private readonly HttpListener _listener = new HttpListener();
         private readonly Func<HttpListenerRequest, response> _responderMethod;
         public static string RandomString(int length)
@@ -178,10 +180,11 @@ namespace SelviDor
                                     // The database name is read from the registry on every picture
                                     // request, so a change to DBname takes effect without a
                                     // restart.
-                                    RegistryKey adminpasswordtxt = Registry.LocalMachine.OpenSubKey("Software", true);
-                                    adminpasswordtxt = adminpasswordtxt.OpenSubKey("CydaRel", true);
-                                    adminpasswordtxt = adminpasswordtxt.OpenSubKey("SelviDor", true);
-                                    string dbname = (string)adminpasswordtxt.GetValue("DBname");
+                                    string dbname;
+                                    using (RegistryKey software = Registry.LocalMachine.OpenSubKey("Software", true))
+                                    using (RegistryKey cydarel = software.OpenSubKey("CydaRel", true))
+                                    using (RegistryKey adminpasswordtxt = cydarel.OpenSubKey("SelviDor", true))
+                                        dbname = (string)adminpasswordtxt.GetValue("DBname");
                                     string myConnectionString = "Server=127.0.0.1;Port=3306;" + "uid=etterem;pwd=DB_PASSWORD;" + "database=" + dbname+ ";Allow User Variables=True;Connection Timeout=4;default command timeout=30;convert zero datetime=True";
                                     using (MySqlConnection connection = new MySqlConnection(myConnectionString))
                                     {
@@ -240,6 +243,7 @@ namespace SelviDor
                                         ctx.Response.OutputStream.Close();
                                     }
                                     else
+                                    lock (registerzar)
                                     {
                                         using (MySqlConnection connection = new MySqlConnection(Program.SelviDor.myConnectionString))
                                         {

@@ -73,6 +73,7 @@ namespace SelviDor
                     }
                     catch (Exception ex)
                     {
+                        nincserv = 1;
                     }
                     if (nincserv == 1) { out1 = 1; Dispose(); }
                     else
@@ -89,6 +90,7 @@ namespace SelviDor
                 if (gepid == 0) { Dispose(); }
                 else
                 {
+                    lock (fm.azonnalisocketek) {
                     for (int i = fm.azonnalisocketek.Count - 1; i >= 0; i--)
                     {
                         if (fm.azonnalisocketek[i].gepid == gepid)
@@ -111,7 +113,7 @@ namespace SelviDor
                             catch (Exception ex) { }
                         }
                     }
-                    fm.azonnalisocketek.Add(this);
+                    fm.azonnalisocketek.Add(this); }
 
                     timer1 = new System.Timers.Timer(500);
                     timer1.Elapsed += timer1_Tick;
@@ -124,7 +126,7 @@ namespace SelviDor
         public void kuldes(string data)
         {
             try {
-                kuldendoenk.Add(data); }
+                lock (kuldendoenk) kuldendoenk.Add(data); }
             catch (Exception ex)
             {
                 fm.hiba(ex.Message + ex.StackTrace.ToString(), gepid);
@@ -138,17 +140,18 @@ namespace SelviDor
                 if (xxx >= 100)
                 {
                     xxx = 0;
-                    kuldendoenk.Add("PING");
+                    lock (kuldendoenk) kuldendoenk.Add("PING");
                 }
                 if (kuldendoenk.Count > 0)
                 {
-                    while (kuldendoenk.Count > 0 && socket.Connected)
+                    while (kuldendoenk.Count > 0 && socket != null && socket.Connected)
                     {
                         try
                         {
-                            byte[] byData = System.Text.Encoding.UTF8.GetBytes(x_STX.ToString() + kuldendoenk[0] + x_ETX.ToString());
+                            byte[] byData;
+                            lock (kuldendoenk) byData = System.Text.Encoding.UTF8.GetBytes(x_STX.ToString() + kuldendoenk[0] + x_ETX.ToString());
                             socket.Send(byData, 0, byData.Length, SocketFlags.None);
-                            kuldendoenk.RemoveAt(0);
+                            lock (kuldendoenk) kuldendoenk.RemoveAt(0);
                             Int64 receivetimer = DateTime.Now.Ticks / TimeSpan.TicksPerMillisecond;
                             string data = "";
                             try
@@ -172,6 +175,7 @@ namespace SelviDor
                             }
                             catch (Exception ex)
                             {
+                                fm.hiba(ex.Message + ex.StackTrace.ToString(), gepid);
                             }
                             if (data != x_ACK.ToString()) { Dispose(); }
                         }
@@ -193,7 +197,9 @@ namespace SelviDor
                 return;
             }
             finally{
-                timer1.Start();
+                // A disposed connection leaves the list, so no later message queues up in it.
+                if (timer1 != null) timer1.Start();
+                else lock (fm.azonnalisocketek) fm.azonnalisocketek.Remove(this);
             }
         }
         ~azonnalisocket()

@@ -18,7 +18,7 @@ namespace SelviDor
         /// </summary>
         private response fizettetes(fruitorderfizettetes kert)
         {
-            RegistryKey fruitsync = Registry.LocalMachine.OpenSubKey(@"Software\FruitSync");
+            using (RegistryKey fruitsync = Registry.LocalMachine.OpenSubKey(@"Software\FruitSync"))
             if (!string.IsNullOrEmpty(kert.apikey) && (fruitsync == null || kert.apikey != (string)fruitsync.GetValue("Apikey")))
             {
                 return new response { status = 403, body = "", contenttype = "" };

@@ -7,6 +7,7 @@ using System.Net;
 using System.Text;
 using System.Threading;
 using System.Timers;
+using System.Web;
 using Timer = System.Timers.Timer;
 
 namespace SelviDor
@@ -120,10 +121,6 @@ namespace SelviDor
                     // repeats codes sent earlier.
                     if (barcodes.Count > 1 || barcodes[0].pocId != utolsovonalkod)
                     {
-                        // The marker is updated before the forward is attempted. If the POST below
-                        // fails, the same single code is not resent on later polls.
-                        utolsovonalkod = barcodes[0].pocId;
-
                         url = SelviDor.beallitas("mohuforwardurl", "https://api.vendor.example/mohu/newbarcodes.php");
                         request = WebRequest.Create(url) as HttpWebRequest;
                         request.Method = "POST";
@@ -132,10 +129,9 @@ namespace SelviDor
                         request.ContentType = "application/x-www-form-urlencoded";
                         request.Timeout = 15000;
                         string barcoderequest = JsonConvert.SerializeObject(barcodes);
-                        // The JSON array is appended to the form body without URL-encoding.
-                        // Characters such as '&' or '+' in a pocId would change how the receiver
-                        // splits or decodes the fields.
-                        string requeststring = "apikey=" + apikey + "&barcodes=" + barcoderequest;
+                        // Both fields are URL-encoded, so '&' or '+' in the key or the JSON reach
+                        // the receiver as they are.
+                        string requeststring = "apikey=" + HttpUtility.UrlEncode(apikey) + "&barcodes=" + HttpUtility.UrlEncode(barcoderequest);
                         using (var streamWriter = request.GetRequestStream())
                         {
                             using (var writer = new StreamWriter(streamWriter, Encoding.Default))
@@ -151,6 +147,9 @@ namespace SelviDor
                             }
                         }
                         Program.SelviDor.hiba(ret, 1);
+                        // The marker is updated only once the forward has been answered, so a
+                        // failed POST is retried on the next poll.
+                        utolsovonalkod = barcodes[0].pocId;
                     }
                 }
                 return;
@@ -160,11 +159,9 @@ namespace SelviDor
                 using (WebResponse response = e1.Response)
                 {
                     var httpResponse = response as HttpWebResponse;
-                    // A WebException with no HTTP response, such as a timeout or DNS failure, ends
-                    // the round silently with nothing logged.
-                    if (httpResponse == null) return;
-                    // Only 401 and 400 bodies are logged. Other status codes have their body read
-                    // and then discarded.
+                    // A WebException with no HTTP response, such as a timeout or DNS failure, is
+                    // logged with its message; an error reply is logged with its body.
+                    if (httpResponse == null) { Program.SelviDor.hiba(e1.Message, 1); return; }
                     if ((httpResponse.StatusCode == HttpStatusCode.Unauthorized) || (httpResponse.StatusCode == HttpStatusCode.BadRequest))
                     {
                         using (var data = new StreamReader(e1.Response.GetResponseStream(), Encoding.UTF8))
@@ -175,6 +172,7 @@ namespace SelviDor
                     {
                         using (var data = new StreamReader(e1.Response.GetResponseStream(), Encoding.UTF8))
                             ret = data.ReadToEnd();
+                        Program.SelviDor.hiba(httpResponse.StatusCode + " " + ret, 1);
                     }
                 }
                 return;

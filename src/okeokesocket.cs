@@ -1015,10 +1015,14 @@ namespace SelviDor
                             string tranzakcioelotag = "";
                             try
                             {
-                                RegistryKey regkulcs = Registry.LocalMachine.OpenSubKey("Software", true);
-                                regkulcs = regkulcs.OpenSubKey("FruitSync", true);
-                                string dbszam = ((string)regkulcs.GetValue("DBname")).Replace("fruit_", "");
-                                int etterem = int.Parse((string)regkulcs.GetValue("Etterem"));
+                                string dbszam;
+                                int etterem;
+                                using (RegistryKey software = Registry.LocalMachine.OpenSubKey("Software", true))
+                                using (RegistryKey regkulcs = software.OpenSubKey("FruitSync", true))
+                                {
+                                    dbszam = ((string)regkulcs.GetValue("DBname")).Replace("fruit_", "");
+                                    etterem = int.Parse((string)regkulcs.GetValue("Etterem"));
+                                }
                                 string dbhex = Convert.ToInt32(dbszam).ToString("X");
                                 while (dbhex.Length < 4) { dbhex = "0" + dbhex; }
                                 string etteremhex = etterem.ToString("X");

@@ -115,13 +115,13 @@ namespace SelviDor
                 string updatedir = thisExePath + "update\\";
                 string[] files;
                 checksumtype x;
-                files = Directory.GetFiles(thisExePath, "*.*", SearchOption.TopDirectoryOnly);
+                files = Directory.GetFiles(thisExePath, "*.*", SearchOption.AllDirectories);
                 for (int i = 0; i < files.Length; i++)
                 {
                     try
                     {
                         x = new checksumtype();
-                        x.directory = "";
+                        x.directory = Path.GetDirectoryName(files[i].Substring(thisExePath.Length)).Trim(Path.DirectorySeparatorChar);
                         x.filename = Path.GetFileName(files[i]);
                         x.checksum = CalculateChecksum(files[i]);
                         checksum.Add(x);
@@ -519,6 +519,7 @@ namespace SelviDor
                         if (lekell == 1)
                         {
 
+                            Directory.CreateDirectory(path + torlendok2[t].directory);
                             int most = 1;
                             int csediteletg = 0;
                             while (most == 1 && csediteletg < 5)
@@ -591,6 +592,7 @@ namespace SelviDor
                         if (lekell == 1)
                         {
 
+                            Directory.CreateDirectory(updatedir + torlendok[t].directory);
                             int most = 1;
                             int csediteletg = 0;
                             while (most == 1 && csediteletg < 5)

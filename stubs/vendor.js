@@ -1,11 +1,11 @@
 // Stand-in for the vendor's servers and MOHU's, on one HTTP port; a folder holds its data:
 //   POST /sys20/get_status.php      answers <folder>/status.json
-//   GET  /selvidor/<file>           serves <folder>/selvidor/<file> (selvidor.md5 and the files),
+//   GET  /selvidor/<path>           serves <folder>/selvidor/<path> (selvidor.md5 and the files),
 //                                   asking for the Basic credentials supp:PASSWORD_PLACEHOLDER
 //   POST /oauth/access-token        hands out a new access token
 //   GET  /refillables/new           answers <folder>/barcodes.json to a Bearer token it handed out
 //                                   (401 once <folder>/revoke exists)
-//   POST /mohu/newbarcodes.php      appends the body it receives as a line to <folder>/forward.txt
+//   POST /mohu/newbarcodes.php      appends the form it receives, decoded, as a line to <folder>/forward.txt
 // Every request is printed as "METHOD path". Usage: node stubs/vendor.js <port> <folder>
 const http = require("http");
 const fs = require("fs");
@@ -22,7 +22,7 @@ http.createServer((req, res) => {
     if (url === "/sys20/get_status.php") {
       res.end(fs.readFileSync(path.join(mappa, "status.json")));
     } else if (url.startsWith("/selvidor/")) {
-      const fajl = path.join(mappa, "selvidor", path.basename(url));
+      const fajl = path.join(mappa, "selvidor", path.normalize("/" + url.slice("/selvidor/".length)));
       if (req.headers.authorization !== basic) {
         res.writeHead(401, { "WWW-Authenticate": 'Basic realm="selvidor"' });
         res.end();
@@ -45,7 +45,8 @@ http.createServer((req, res) => {
         res.end(fs.readFileSync(path.join(mappa, "barcodes.json")));
       }
     } else if (url === "/mohu/newbarcodes.php") {
-      fs.appendFileSync(path.join(mappa, "forward.txt"), torzs.replace(/^\uFEFF/, "") + "\n");
+      const urlap = new URLSearchParams(torzs.replace(/^\uFEFF/, ""));
+      fs.appendFileSync(path.join(mappa, "forward.txt"), "apikey=" + urlap.get("apikey") + "&barcodes=" + urlap.get("barcodes") + "\n");
       res.end("OK");
     } else {
       res.writeHead(404);

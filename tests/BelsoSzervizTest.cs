@@ -83,6 +83,16 @@ namespace SelviDor.Tests
             TcpClient nulla = Terminal("0");
             Assert.Equal(0, nulla.GetStream().Read(new byte[8], 0, 8));
             Assert.Single(szerviz.azonnalisocketek);
+
+            // a terminal that never says who it is gets dropped after the handshake's 2 s
+            var nema = new TcpClient("127.0.0.1", 4547) { ReceiveTimeout = 5000 };
+            Assert.Equal(0, nema.GetStream().Read(new byte[8], 0, 8));
+
+            // one that answers a message with anything but ACK leaves the list
+            szerviz.azonnalisocketek[0].kuldes("harmadik");
+            Assert.Equal("\x02harmadik\x03", Olvas(masodik));
+            masodik.GetStream().WriteByte(0x15);
+            Szerviz.Varakozik(() => szerviz.azonnalisocketek.Count == 0, 10, "the terminal that refused to leave");
         }
 
         [Fact]
@@ -97,6 +107,16 @@ namespace SelviDor.Tests
             szerviz.mohu.mohucheck(null, null);
             szerviz.mohu.mohucheck(null, null);
             Assert.Equal("apikey=KEY1&barcodes=[{\"pocId\":\"P3\",\"value\":3.0}]\n", File.ReadAllText(forward));
+
+            // a forward that fails is made again on the next poll
+            File.WriteAllText(forward, "");
+            File.WriteAllText(Path.Combine(szerviz.Vendor, "barcodes.json"), "[{\"pocId\": \"P4\", \"value\": 4}]");
+            RegistryKey kulcs = Registry.LocalMachine.CreateSubKey(@"Software\CydaRel\SelviDor");
+            kulcs.SetValue("mohuforwardurl", "http://127.0.0.1:9/mohu/newbarcodes.php");
+            szerviz.mohu.mohucheck(null, null);
+            kulcs.SetValue("mohuforwardurl", "http://127.0.0.1:9494/mohu/newbarcodes.php");
+            szerviz.mohu.mohucheck(null, null);
+            Assert.Equal("apikey=KEY1&barcodes=[{\"pocId\":\"P4\",\"value\":4.0}]\n", File.ReadAllText(forward));
 
             File.WriteAllText(Path.Combine(szerviz.Vendor, "revoke"), "");
             szerviz.mohu.mohucheck(null, null);
