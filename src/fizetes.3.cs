@@ -633,8 +633,8 @@ namespace SelviDor
                 {
                     // Batched mode sends the main receipt first and the negative-line document
                     // second. Each goes as a single request, with commands joined by "%01%01". A
-                    // document with no item lines is not sent at all.
-                    for (int j = 0; j < 2; j++)
+                    // document with no item lines is not sent at all, and none after a failed one.
+                    for (int j = 0; j < 2 && siker == 0; j++)
                     {
                         int proba = 0;
                         int tovabb = 0;
@@ -763,6 +763,11 @@ namespace SelviDor
                                 Program.SelviDor.hiba(xmld, 1);
                                 tovabb = 1;
                             }
+                        }
+                        // A register that stayed busy on every attempt printed nothing either.
+                        if (tovabb == 0 && ((j == 0 && tcount > 0) || (j == 1 && tcount1p > 0)))
+                        {
+                            siker = 1;
                         }
                     }
                 }

@@ -129,8 +129,8 @@ namespace SelviDor
                 // into the payment with the same penznem or become a new entry.
                 if (borravaloqr == 1 || visszajaro == 1)
                 {
-                    // borravalo may be null here. The later tip loops index it without this check,
-                    // so they need a non-null list whenever borravaloqr is 1.
+                    // borravalo may be null here. The tip loops under borravaloqr index it
+                    // without this check, so they need a non-null list whenever borravaloqr is 1.
                     if (borravalo != null && borravalo.Count > 0)
                     {
                         for (int i = 0; i < borravalo.Count; i++)
@@ -493,12 +493,12 @@ namespace SelviDor
                             afabontas.brutto = sumszerviz27;
                             afabontasok.Add(afabontas);
                         }
-                        // This keeps the entry with the smallest brutto, the first one on ties,
+                        // This keeps the entry with the largest brutto, the first one on ties,
                         // because maxvalue starts at -1 and later entries replace it only when
-                        // smaller.
+                        // larger, so the remainder never drives a small rate to zero.
                         for (int i = 0; i < afabontasok.Count; i++)
                         {
-                            if (maxvalue == -1 || maxbrutto > afabontasok[i].brutto)
+                            if (maxvalue == -1 || maxbrutto < afabontasok[i].brutto)
                             {
                                 maxbrutto = afabontasok[i].brutto;
                                 maxvalue = afabontasok[i].afa_ertek;
@@ -750,7 +750,7 @@ namespace SelviDor
 
                     // All tips are summed into one line on department 5. This runs only if the
                     // count above included a tip line and no change is given back.
-                    if (borravalo.Count > 0 && gyujtoindex > 0 && visszajaro == 0)
+                    if (borravalo != null && borravalo.Count > 0 && gyujtoindex > 0 && visszajaro == 0)
                     {
                         double sum = 0;
                         for (int i = 0; i < borravalo.Count; i++)

@@ -86,9 +86,10 @@ namespace SelviDor
             }
             catch (Exception ee)
             {
-                // Errors are only logged. After a failure forgalommezok remains the freshly
-                // created, unfilled object.
+                // After a failure forgalommezok remains the freshly created, unfilled object,
+                // outside this terminal's block, so the checkout is marked failed.
                 Program.SelviDor.hiba(ee.Message + ee.StackTrace, 1);
+                fizetesvalasz.mindenok = 0;
 
 
 

@@ -73,7 +73,8 @@ namespace SelviDor
                 }
                 else //ha nem fér bele és a szó ráad a sor hosszára
                 {
-                    if (tmp != "")
+                    // An empty open line, left by a long word cut to the exact width, adds no line.
+                    if (tmp != "" && sortmp != "")
                     {
                         tmp += "\n";
                     }

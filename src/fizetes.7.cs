@@ -279,10 +279,10 @@ namespace SelviDor
                             fejlec2 = aka["fejlec2"].ToString();
                             szamlainfo = aka["szamlainfo"].ToString();
                             lablec = aka["lablec"].ToString();
-                            // The layout string is split into lines. If the column is empty, the
-                            // first element is "". The single-character index reads below would
-                            // then throw and the print fails.
+                            // The layout string is split into lines. An empty first line reads
+                            // as "0000", no alignment, for the single-character index reads below.
                             szamlarendez = aka["szamlarendez"].ToString().Split('\n');
+                            if (szamlarendez[0] == "") szamlarendez[0] = "0000";
 
                             // Without payment data, the placeholders are filled with no amount.
                             if (fizetoeszkozok == null)
@@ -319,11 +319,11 @@ namespace SelviDor
                     int donevan = 0;
 
                     // The first installed printer whose name contains the configured name,
-                    // ignoring case, is chosen. If none matches, the system default printer is
-                    // used.
+                    // ignoring case, is chosen. If none matches, or no name is set, the system
+                    // default printer is used.
                     foreach (string printerName in PrinterSettings.InstalledPrinters)
                     {
-                        if (printerName.ToLower().IndexOf(printer.printernev.ToLower(), StringComparison.Ordinal) != -1 && donevan == 0)
+                        if (printer.printernev != "" && printerName.ToLower().IndexOf(printer.printernev.ToLower(), StringComparison.Ordinal) != -1 && donevan == 0)
                         {
                             ujnyomtatas.PrinterSettings.PrinterName = printerName;
                             donevan = 1;
@@ -1146,15 +1146,14 @@ namespace SelviDor
                     if (vonalkodnyom == 1 && viptipus != 1)
                     {
                         ObservableCollection<afabonttype> szamlavonalkodok = afaosszevonas(afalist);
-                        if (borravalovonal == 1 && borravalo > 0)
+                        if (borravalovonal == 1 && borravalo > 0 && tetelek != 0)
                         {
                             for (int i = 0; i < szamlavonalkodok.Count; i++)
                             {
                                 // Shares the tip out across VAT groups in proportion to each
                                 // group's gross share of tetelek, then recomputes net and VAT.
                                 // Example: a group worth 6000 of 12000 with a 1000 tip gets 500
-                                // more. tetelek must be non-zero here, or the share becomes
-                                // infinite or NaN.
+                                // more. With tetelek 0 there is no share to give.
                                 szamlavonalkodok[i].brutto = szamlavonalkodok[i].brutto + Math.Round(szamlavonalkodok[i].brutto / tetelek * borravalo, alappenzkerek);
                                 szamlavonalkodok[i].netto = Math.Round(szamlavonalkodok[i].brutto / (1 + szamlavonalkodok[i].afa_ertek / 100), alappenzkerek);
                                 szamlavonalkodok[i].afa = szamlavonalkodok[i].brutto - szamlavonalkodok[i].netto;

@@ -105,6 +105,7 @@ namespace SelviDor
                                                         formGraphics.DrawImage(image, elmeret);
                                                         winnyomoffset += image.Height;
                                                     }
+                                                    image.Dispose();
                                                 }
                                             }
                                         }
@@ -796,9 +797,9 @@ namespace SelviDor
                                                 // shared out by each rate's share of brutto. For
                                                 // example, with a brutto of 2000, a rate of 500 and
                                                 // a tip of 200, that rate gets 50. A brutto of 0
-                                                // would give NaN.
+                                                // has no share to give.
                                                 ObservableCollection<afabonttype> osszevont = afaosszevonas(adatok.afalist);
-                                                if (borravalovonal == 1 && adatok.borravalo > 0)
+                                                if (borravalovonal == 1 && adatok.borravalo > 0 && brutto != 0)
                                                 {
                                                     //kiszámoljuk a borravaló arányát
                                                     for (int i = 0; i < osszevont.Count; i++)
@@ -901,9 +902,8 @@ namespace SelviDor
 
                                     try
                                     {
-                                        // The fiscal QR code is drawn at 150x150 px. Its x
-                                        // position is centred on the width and does not add
-                                        // xoffset. A failure is only logged.
+                                        // The fiscal QR code is drawn at 150x150 px, centred on
+                                        // the width after xoffset. A failure is only logged.
                                         if (adatok.fiscat != "")
                                         {
                                             QRCoder.QRCodeGenerator qrGenerator = new QRCoder.QRCodeGenerator();
@@ -912,6 +912,7 @@ namespace SelviDor
                                             System.Drawing.Bitmap qrCodeImage = qrCode.GetGraphic(20);
                                             RectangleF elmeret = new RectangleF((szelesseg - 150) / 2 + xoffset, winnyomoffset, 150, 150);
                                             formGraphics.DrawImage(qrCodeImage, elmeret);
+                                            qrCodeImage.Dispose(); qrCode.Dispose(); qrCodeData.Dispose(); qrGenerator.Dispose();
                                             winnyomoffset += 150;
                                         }
                                     }
@@ -940,15 +941,17 @@ namespace SelviDor
                                     // A tiny final dot forces the printer to feed past the
                                     // trailing blank space. Without it, empty lines at the end
                                     // would not be printed.
-                                    formGraphics.DrawString(".", new Font("Calibri", 3), new SolidBrush(Color.Black),
+                                    using (Font apro = new Font("Calibri", 3))
+                                    formGraphics.DrawString(".", apro, new SolidBrush(Color.Black),
                                        new RectangleF(xoffset, winnyomoffset, szelesseg, printFont.Height),
                                        drawformatleft);
                                 }
                                 finally
                                 {
-                                    // The page Graphics is disposed here even on error, so it must
-                                    // not be used after this method returns.
+                                    // The page Graphics and fonts are disposed here even on error, so
+                                    // they must not be used after this method returns.
                                     if (formGraphics != null) ((IDisposable)formGraphics).Dispose();
+                                    printFont.Dispose(); printFontBold.Dispose(); printFontItalic.Dispose(); printFontNagy.Dispose();
                                 }
                             }
                         }

@@ -194,9 +194,8 @@ namespace SelviDor
 
                     string sql = "";
 
-                    // Failures of the venue query are swallowed here. In that case pultonkent
-                    // keeps none of its keys, and szamlarendezz falls back to 0 through its outer
-                    // catch.
+                    // A failure of the venue query is logged and fails the checkout, as the
+                    // outer catch does; pultonkent then keeps none of its keys.
                     try
                     {
                         // IFNULL keeps the columns non-null, so ToString never yields an empty
@@ -238,8 +237,11 @@ namespace SelviDor
                             };
                         };
                     }
-                    catch
+                    catch (Exception ex)
                     {
+                        Program.SelviDor.hiba(ex.Message + ex.StackTrace, 1);
+                        fizetesvalasz.hibalista.Add("Fizetés inicializálás hiba!");
+                        fizetesvalasz.mindenok = 0;
                     }
 
                     sql = "SELECT nev FROM user WHERE userid = '" + userid.ToString() + "'";

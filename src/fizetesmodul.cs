@@ -94,9 +94,8 @@ namespace SelviDor
                     SafeFileHandle Handle = CreateFile(printer.ip + ":", FileAccess.Write, 0, IntPtr.Zero, FileMode.OpenOrCreate, 0, IntPtr.Zero);
                     if (!Handle.IsInvalid)
                     {
-                        var stream = new FileStream(Handle, FileAccess.ReadWrite);
-                        stream.Write(parama, 0, parama.Length);
-                        stream.Close();
+                        using (var stream = new FileStream(Handle, FileAccess.ReadWrite))
+                            stream.Write(parama, 0, parama.Length);
                         res = curtime() + " Sikeres";
                         return res;
                     }
@@ -230,13 +229,14 @@ namespace SelviDor
                         }
                         if (htmlsor[i].param.IndexOf('b') != -1)
                         {
-                            // Each new Font keeps the size but replaces the style, so a run with
-                            // both 'b' and 'u' ends up italic only. An 'i' tag adds no style here.
-                            font = new Font(font, FontStyle.Bold);
+                            // Each new Font keeps the size and adds its style to the one before, so
+                            // a run with both 'b' and 'u' is bold and underlined. An 'i' tag adds
+                            // no style here.
+                            font = new Font(font, font.Style | FontStyle.Bold);
                         }
                         if (htmlsor[i].param.IndexOf('u') != -1)
                         {
-                            font = new Font(font, FontStyle.Italic);
+                            font = new Font(font, font.Style | FontStyle.Underline);
                         }
 
                         StringFormat format = new StringFormat();
@@ -262,8 +262,10 @@ namespace SelviDor
                         {
                             stringSize = g.MeasureString(" ", font, width, format);
                         }
-                        g.DrawString(htmlsor[i].szo, font, new SolidBrush(System.Drawing.Color.Black), new System.Drawing.Rectangle(xoffset, winnyomoffset, width, Convert.ToInt32(stringSize.Height) + 1), format);
+                        g.DrawString(htmlsor[i].szo, font, Brushes.Black, new System.Drawing.Rectangle(xoffset, winnyomoffset, width, Convert.ToInt32(stringSize.Height) + 1), format);
                         winnyomoffset += Convert.ToInt32(stringSize.Height) + 1;
+                        font.Dispose();
+                        format.Dispose();
                     }
                 }
             }
@@ -429,17 +431,18 @@ namespace SelviDor
                         {
                             b = b + 128;
                         }
-                        if (b > 0)
+                        if (b > 0 || q > 0)
                         {
                             // ESC ! selects the print mode; 8 is emphasised and 128 is underline,
-                            // so both together give 136.
+                            // so both together give 136. A later run always sets it, so a plain
+                            // run does not keep the mode of the run before.
                             res = res + (char)27 + '!' + (char)b;
                         }
-                        if (htmlsor[q].param.IndexOf('1') != -1)
+                        if (htmlsor[q].param.IndexOf('1') != -1 || q > 0)
                         {
                             // GS ! sets the character size; the high nibble scales width and the
                             // low one scales height. For example, 17 doubles both and 119 gives
-                            // ×8.
+                            // ×8. A later run starts from the normal size, as its mode does.
                             res = res + (char)29 + '!' + (char)0; 
                         }
                         if (htmlsor[q].param.IndexOf('2') != -1)

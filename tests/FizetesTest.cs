@@ -43,7 +43,7 @@ namespace SelviDor.Tests
                 try
                 {
                     Penztar("9595");
-                    Szerviz.Sql("UPDATE helyszin SET fejlec = '<p>Bisztro<br></p>'");
+                    Szerviz.Sql("UPDATE helyszin SET fejlec = '<p><b>Bisztro</b> Kft<br></p>'");
                     Assert.Equal(HttpStatusCode.Forbidden, Fizet(1, new long[] { 1, 2, 3 }, 4770, apikey: "rossz").StatusCode);
                     Assert.Equal(1, (int)Valasz(Fizet(1, new long[] { 1, 2, 3 }, 4770, apikey: "KEY1"))["mindenok"]);
                     Assert.Equal(2, Szerviz.Ertek("SELECT status FROM asztal_rendeles WHERE asztalrendelesid = 1"));
@@ -56,6 +56,7 @@ namespace SelviDor.Tests
                     Assert.Contains("1x Extra sajt (200)", szamla);
                     Assert.Contains("4770 Ft", szamla);
                     Assert.Single(System.Text.RegularExpressions.Regex.Matches(szamla, "Bisztro"));
+                    Assert.Contains("\x1b!\bBisztro\x1b!\0\x1d!\0 Kft", szamla);
                     string eladas = File.ReadAllText(penztar);
                     Assert.Contains("Command=sbd\tMargherita pizza adag\t\t\t\t3\t2690\t1\t0", eladas);
                     Assert.Contains("Command=pmt\t\t\t0\t4770", eladas);
@@ -155,6 +156,23 @@ namespace SelviDor.Tests
                 Assert.DoesNotContain("cfr", kapott);
                 Assert.StartsWith("F031 Hibas afa", (string)Szerviz.Ertek("SELECT field1 FROM fruitlog WHERE tipus = 'PenztarGepHiba' AND asztal_rendeles_id = 2"));
                 Assert.Equal(2, Szerviz.Ertek("SELECT status FROM asztal_rendeles WHERE asztalrendelesid = 2"));
+
+                // the batched register (6): busy on every try printed nothing, and a refused sale
+                // sends no return document for its negative line
+                Szerviz.Sql("UPDATE settings SET value = '6' WHERE var = 'penztartipus'");
+                kapott.Clear();
+                valaszok["ofr"] = new Queue<string>(System.Linq.Enumerable.Repeat("<ErrorCode>F092</ErrorCode>", 4));
+                Szerviz.Post("kioskorder", Szerviz.Rendeles());
+                Fizet(3, new long[] { 7, 8, 9 }, 4770);
+                Assert.Equal(4, kapott.FindAll(k => k == "ofr").Count);
+                Assert.DoesNotContain("rd", kapott);
+
+                kapott.Clear();
+                valaszok["ofr"] = new Queue<string>(new[] { "<ErrorCode>F031</ErrorCode>" });
+                Szerviz.Post("kioskorder", Szerviz.Rendeles());
+                Szerviz.Sql("UPDATE rendeles SET termek_ar = -50, idoszakos_ar = NULL WHERE rendelesid = 12");
+                Fizet(4, new long[] { 10, 11, 12 }, 2690);
+                Assert.Single(kapott.FindAll(k => k == "ofr"));
             }
         }
     }
