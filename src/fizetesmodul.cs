@@ -232,11 +232,15 @@ namespace SelviDor
                             // Each new Font keeps the size and adds its style to the one before, so
                             // a run with both 'b' and 'u' is bold and underlined. An 'i' tag adds
                             // no style here.
-                            font = new Font(font, font.Style | FontStyle.Bold);
+                            Font alap = font;
+                            font = new Font(alap, alap.Style | FontStyle.Bold);
+                            alap.Dispose();
                         }
                         if (htmlsor[i].param.IndexOf('u') != -1)
                         {
-                            font = new Font(font, font.Style | FontStyle.Underline);
+                            Font alap = font;
+                            font = new Font(alap, alap.Style | FontStyle.Underline);
+                            alap.Dispose();
                         }
 
                         StringFormat format = new StringFormat();
